@@ -75,8 +75,9 @@ namespace ElneRen.ConfigAudit
             Panel header = new Panel();
             header.Dock = DockStyle.Top;
             header.Height = 92;
-            header.Controls.Add(Theme.Text("ConfigAudit", 18f, FontStyle.Bold, Theme.Fg));
-            header.Controls[0].Location = new Point(18, 14);
+            Label title = Theme.Text("ConfigAudit", 18f, FontStyle.Bold, Theme.Fg);
+            title.Location = new Point(18, 14);
+            header.Controls.Add(title);
             Label hint = Theme.Text("Drop a folder of configurations onto this window, or open one.", 10f, FontStyle.Regular, Theme.Fg2);
             hint.Location = new Point(21, 56);
             header.Controls.Add(hint);
