@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
+using System.Threading;
 using System.Windows.Forms;
 using Xunit;
 
@@ -92,9 +93,14 @@ namespace ElneRen.ConfigAudit.Tests
             using (MainForm form = new MainForm(DataDir))
             {
                 form.Show();
-                Application.DoEvents();
                 TextBox report = (TextBox)form.Controls.Find("Report", true)[0];
                 Label high = (Label)form.Controls.Find("High", true)[0];
+                // Shown comes through the message queue; give it a few turns.
+                for (int i = 0; i < 100 && report.Text.Length == 0; i++)
+                {
+                    Application.DoEvents();
+                    Thread.Sleep(20);
+                }
                 Assert.Equal(expected.Text.Replace("\r\n", "\n"), report.Text.Replace("\r\n", "\n"));
                 Assert.Equal(expected.Count(Severity.High).ToString(), high.Text);
                 Assert.Equal(0, report.SelectionLength);
