@@ -90,9 +90,10 @@ namespace ElneRen.ConfigAudit
                     if (ia.Net.Network == ib.Net.Network && ia.Net.Prefix == ib.Net.Prefix) continue; // duplicate, already reported
 
                     // The key keeps one finding per pair of ranges when several interface pairs
-                    // share them. The pair is keyed in list order, a's range first.
+                    // share them. The pair is keyed in list order, a's range first, and is looked up
+                    // either way round.
                     string key = ia.Net + "|" + ib.Net;
-                    if (seen.Contains(key)) continue;
+                    if (seen.Contains(key) || seen.Contains(ib.Net + "|" + ia.Net)) continue;
                     seen.Add(key);
 
                     findings.Add(new Finding(Severity.High, "Addressing", "Two address ranges overlap",

@@ -318,7 +318,7 @@ namespace ElneRen.ConfigAudit
                     d.Name = Arg(t, 1);
                     continue;
                 }
-                if (low.StartsWith("version "))
+                if (low.StartsWith("version ") && !indented)
                 {
                     d.Version = Arg(t, 1);
                     continue;
@@ -357,9 +357,10 @@ namespace ElneRen.ConfigAudit
                     // through to the global checks below.
                     if (low.StartsWith("ip address "))
                     {
-                        // Address is always overwritten with the second token, but Net only when
-                        // address and mask parse. So "ip address dhcp" sets Address to "dhcp" and
-                        // leaves Net as it was.
+                        // A secondary address leaves the primary as it is. Otherwise Address is
+                        // overwritten with the second token, but Net only when address and mask
+                        // parse. So "ip address dhcp" sets Address to "dhcp" and leaves Net as it was.
+                        if (Arg(low, 4) == "secondary") continue;
                         string addr = Arg(t, 2);
                         string mask = Arg(t, 3);
                         cur.Address = addr;
@@ -605,7 +606,7 @@ namespace ElneRen.ConfigAudit
                     if (Value(t, "authentication-protocol") != "") d.HasSnmpV3 = true;
                     continue;
                 }
-                if (context.StartsWith("/user") && low.StartsWith("add "))
+                if (context == "/user" && low.StartsWith("add "))
                 {
                     AddIfPresent(d.Users, Value(t, "name"));
                     continue;
@@ -709,7 +710,9 @@ namespace ElneRen.ConfigAudit
                     int addrAt = low.IndexOf(" address ");
                     if (addrAt > 0)
                     {
-                        string cidr = t.Substring(addrAt + " address ".Length).Trim();
+                        // Only the first token after " address " is the address; options such as
+                        // primary or vrrp-group may follow it.
+                        string cidr = t.Substring(addrAt + " address ".Length).Trim().Split(' ')[0];
                         string addr = cidr;
                         string mask = "";
                         int slash = cidr.IndexOf('/');

@@ -39,7 +39,7 @@ namespace ElneRen.ConfigAudit.Tests
             Device d = Parse("r1.cfg",
                 "hostname r1\n" +
                 "vlan 20\n name Voice\n" +
-                "interface GigabitEthernet0/0\n ip address 10.1.1.9 255.255.255.0\n ip mtu 1400\n shutdown\n" +
+                "interface GigabitEthernet0/0\n ip address 10.1.1.9 255.255.255.0\n ip address 10.1.2.9 255.255.255.0 secondary\n ip mtu 1400\n shutdown\n" +
                 "interface GigabitEthernet0/1\n ip address dhcp\n" +
                 "router bgp 65000\n redistribute connected route-map LOOPS\n redistribute static\n" +
                 "line vty 0 4\n login local\n");
@@ -81,7 +81,7 @@ namespace ElneRen.ConfigAudit.Tests
                 "set version 12.3\n" +
                 "set system host-name j1\n" +
                 "set interfaces ge-0/0/2 description \"to the lab\"\n" +
-                "set interfaces ge-0/0/2 unit 0 family inet address 10.3.0.1/29\n" +
+                "set interfaces ge-0/0/2 unit 0 family inet address 10.3.0.1/29 primary\n" +
                 "set interfaces ge-0/0/2 disable\n" +
                 "set system services web-management https\n" +
                 "set protocols bgp group peers export NO-DEFAULT\n");
