@@ -370,9 +370,8 @@ namespace ElneRen.ConfigAudit
                     }
                     if (low.StartsWith("description "))
                     {
-                        // 12 is the length of "description ". The rest of the line keeps its
-                        // original case and inner spaces.
-                        cur.Description = t.Substring(12).Trim();
+                        // The rest of the line keeps its original case and inner spaces.
+                        cur.Description = t.Substring("description ".Length).Trim();
                         continue;
                     }
                     if (low == "shutdown")
