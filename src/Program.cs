@@ -24,15 +24,15 @@ namespace ElneRen.ConfigAudit {
             // and --out/--csv switch to a scripted run that prints and exits.
             for (int i = 0; i < args.Length; i++) {
                 string a = args[i];
-                string lw = a.ToLowerInvariant();
+                string low = a.ToLowerInvariant();
                 // A switch that takes a value only consumes the next argument when one exists. A
                 // trailing "--out" with nothing after it falls through and is added as an input
                 // path.
                 string next = (i + 1 < args.Length) ? args[i + 1] : null;
-                if ((lw == "--out" || lw == "-o") && next != null) { outFile = next; i++; }
-                else if (lw == "--csv" && next != null) { csvFile = next; i++; }
-                else if (lw == "--quiet" || lw == "-q") quiet = true;
-                else if (lw == "-h" || lw == "--help" || lw == "/?") help = true;
+                if ((low == "--out" || low == "-o") && next != null) { outFile = next; i++; }
+                else if (low == "--csv" && next != null) { csvFile = next; i++; }
+                else if (low == "--quiet" || low == "-q") quiet = true;
+                else if (low == "-h" || low == "--help" || low == "/?") help = true;
                 else inputs.Add(a);
             }
 
